@@ -43,6 +43,11 @@ namespace Books {
 
         public BookDownloaderData Data = new BookDownloaderData();
 
+        /// <summary>
+        /// The shop's address, a setting that defaults to the live shop.
+        /// </summary>
+        private string ShopUrl { get => Preferences.Get("shopUrl", "https://bookshop.example/"); }
+
         private BookDownloaderCallback<int> progressCallback;
         private NoSpaceCallback noSpaceCallback;
         public BookDownloader(EbookData _data, BookDownloaderCallback<int> _progressCallback, NoSpaceCallback _noSpaceCallback) {
@@ -168,9 +173,9 @@ namespace Books {
 
             // The three cover sizes load in turn, each started from the previous one's success
             // callback; the book file starts only after all three succeed.
-            request.DownloadFileAsync("https://bookshop.example/e.files/icons/H200/" + imageFileName, "offline/e.files/icons/H200/" + imageFileName, progress => { }, isOk2 => {
-            request.DownloadFileAsync("https://bookshop.example/e.files/icons/W180/" + imageFileName, "offline/e.files/icons/W180/" + imageFileName, progress => { }, isOk3 => {
-            request.DownloadFileAsync("https://bookshop.example/e.files/icons/W300/" + imageFileName, "offline/e.files/icons/W300/" + imageFileName, progress => { }, isOk4 => {
+            request.DownloadFileAsync(ShopUrl + "e.files/icons/H200/" + imageFileName, "offline/e.files/icons/H200/" + imageFileName, progress => { }, isOk2 => {
+            request.DownloadFileAsync(ShopUrl + "e.files/icons/W180/" + imageFileName, "offline/e.files/icons/W180/" + imageFileName, progress => { }, isOk3 => {
+            request.DownloadFileAsync(ShopUrl + "e.files/icons/W300/" + imageFileName, "offline/e.files/icons/W300/" + imageFileName, progress => { }, isOk4 => {
                 // The entry may have been removed from the queue while the covers were loading; if
                 // so, stop here.
                 if (!DownloadList.Any(t => t.bookId == bookId)) {
@@ -218,7 +223,7 @@ namespace Books {
                 progressCallback(0);
                 // Type 1 books download from their own stored URL; others download from the shop
                 // path built from the file name.
-                request.DownloadFileAsync(isTired ? pdfFileName2 : "https://bookshop.example/e.files/" + pdfFileName, "offline/e.files/" + pdfFileName, progress => {
+                request.DownloadFileAsync(isTired ? pdfFileName2 : ShopUrl + "e.files/" + pdfFileName, "offline/e.files/" + pdfFileName, progress => {
                         if (!DownloadList.Any(t => t.bookId == bookId)) {
                             return;
                         }

@@ -6,7 +6,7 @@ namespace Books
 {
     public class DeviceDataJson
     {
-        public Dictionary<string, Dictionary<string, object>> ebooks;
+        public Dictionary<string, Dictionary<string, dynamic>> ebooks;
         public Dictionary<string, Dictionary<string, object>> bookshelfs;
         public JsLocalSettings local_settings;
         public Dictionary<int, LocalPDFFileManager.LocalPDFInfo> local = new Dictionary<int, LocalPDFFileManager.LocalPDFInfo>();

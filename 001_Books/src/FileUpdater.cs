@@ -46,6 +46,13 @@ namespace Books
 
 		}
 		private string clientFilesTxtFile = "clientFiles.txt";
+		/// <summary>
+		/// The update server's address, a setting that defaults to the live site.
+		/// </summary>
+		private string SiteUrl
+		{
+			get { return Preferences.Get("siteUrl", "https://e-brinoto.by/"); }
+		}
 		private List<string> templateFiles = new List<string> {
 			"viewer.html",
 			"scripts/eu_master.js",
@@ -149,7 +156,7 @@ namespace Books
 			Request request = new Request();
 			token = default(CancellationToken);
 
-			request.DownloadFileAsync("https://e-brinoto.by/server/" + clientFilesTxtFile,
+			request.DownloadFileAsync(SiteUrl + "server/" + clientFilesTxtFile,
 				"update/" + clientFilesTxtFile, _ => { }, async isOk =>
 				{
 					try
@@ -179,7 +186,7 @@ namespace Books
 							// from an earlier run are skipped.
 							if (!md5ClientIndex.ContainsKey(serverFile[0]) || md5ClientIndex.GetValue(serverFile[0]) != serverFile[1])
 							{
-								await request.DownloadFileAsync("https://e-brinoto.by/" + serverFile[0],
+								await request.DownloadFileAsync(SiteUrl + serverFile[0],
 									"update/" + serverFile[0], _ => { }, isOk2 => { }, error => { },
 									noSpaceCallback, token);
 								fileCount++;

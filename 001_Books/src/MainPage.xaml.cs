@@ -338,6 +338,7 @@ namespace Books
         }
         
         private void DumpData(String name, String data) {
+            Console.WriteLine("log: " + name + " " + data.Replace("\r", "").Replace('\n', ' '));
         }
         /// <summary>
         /// The expected format is "uid,productId,priceRub,priceUsd,seed&amp;..." after URL
@@ -356,7 +357,7 @@ namespace Books
             // Dots in the product id become underscores for the store key, and the callbacks turn
             // them back into dots. For example, "a.b" becomes "a_b".
             string key = productId.Replace('.','_');
-            Payment.OpenTransaction(ebookUid, priceRub, key);
+            Payment.OpenTransaction(ebookUid, buySeed, key);
         }
 
         public void PaymentCallback(string ebookid, string buyseed, string productId, string purchaseToken)

@@ -15,7 +15,7 @@ namespace Books
         {
         }
 
-        public Task DownloadFileAsync(string url, string fileName, RequestCallback<double> progressCallback, RequestCallback<bool> readyCallback, RequestCallback<string> errorCallback, NoSpaceCallback noSpaceCallback, CancellationToken token, BookDownloadInfo info = null)
+        public Task DownloadFileAsync(string url, string fileName, RequestCallback<double> progressCallback, RequestCallback<bool> readyCallback, RequestCallback<string> errorCallback, NoSpaceCallback noSpaceCallback, CancellationToken token = default(CancellationToken), BookDownloadInfo info = null)
         {
             return Task.Run(async () =>
             {

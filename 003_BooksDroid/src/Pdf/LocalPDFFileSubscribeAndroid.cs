@@ -2,10 +2,8 @@ using System;
 using System.IO;
 
 using Android.Content;
-using Android.Database;
 using Android.Net;
 using Android.Provider;
-using Android.Webkit;
 
 namespace Books.Droid.Pdf
 {
