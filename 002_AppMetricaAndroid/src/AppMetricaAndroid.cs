@@ -3,7 +3,7 @@ namespace AppMetrica.Android;
 using global::Android.Runtime;
 using System;
 
-public class AppMetricaAndroid
+public class AppMetricaAndroid : Books.AppMetrica.IAppMetrica
 {
     /// <summary>
     /// The caller supplies the already resolved AppMetrica class handle, so one lookup serves both
