@@ -525,6 +525,7 @@ namespace Books
 
 			private async Task SendDataFromDisc(string fname, TcpClient client, CancellationToken cancelToken)
 			{
+				total = (int)FileHelper.LocalFileSize(fname);
 				StringBuilder sb = new StringBuilder();
 				if (to != 0)
 				{
@@ -572,7 +573,6 @@ namespace Books
 					default:
 						break;
 				}
-				total = (int)FileHelper.LocalFileSize(fname);
 				var len = to == 0 ? total : (to - from + 1);
 				sb.Append(string.Format("Content-Length: {0}\r\n", len));
 				sb.Append("\r\n");
