@@ -179,6 +179,27 @@ namespace Books.Tests
 
             Store(",\"payment\":{\"transactions\":{\"list\":{\"15-777\":{\"ebook_id\":\"15\",\"buyseed\":777,\"buyMode\":2,\"appFlag\":0}}}}");
             Assert.True(app.App.Payment.Data.Books.Single(b => b.EbookId == "15").IsConfirmed);
+
+            lock (app.App.Payment.Data)
+                app.App.Payment.Data.Books.Add(new PaymentBookData { EbookId = "40", BuySeed = "1", ProductId = "book_forty", IsPurchased = true });
+            Tap("http://api.opentransaction?40,book.forty,100,2,5");
+            TestDevice.WaitFor(mark, "js: if(window.apiTransaction) apiTransaction('40','5',false,null,'IsPurchased','book.forty')");
+        }
+
+        [Fact]
+        public void BookReturnedToStageOneLosesItsFileUnlessAccountWasReset()
+        {
+            const string account = ",\"account\":{\"sessionId\":\"s1\"}";
+            foreach (bool logout in new[] { false, true })
+            {
+                string id = logout ? "19" : "18";
+                Directory.CreateDirectory(AppFile("offline/e.files"));
+                File.WriteAllBytes(AppFile("offline/e.files/" + id), new byte[10]);
+                Store(account, Book(id, id + "!key!100"));
+                Store(logout ? ",\"account\":{}" : account, Book(id, id + "!key!100", stage: 1));
+                Assert.Equal(1, (int)app.App.Data.DeviceData.ebooks[id]["loadStage"]);
+                Assert.Equal(logout, File.Exists(AppFile("offline/e.files/" + id)));
+            }
         }
 
         [Fact]
