@@ -87,7 +87,7 @@ namespace Xamarin.Essentials
     {
         static readonly Handler handler = new Handler(Looper.MainLooper);
 
-        public static bool IsMainThread => Looper.MainLooper.IsCurrentThread;
+        static bool IsMainThread => Looper.MainLooper.IsCurrentThread;
 
         public static void BeginInvokeOnMainThread(Action action)
         {

@@ -42,7 +42,7 @@ function ebookDownload_onLoadUpdate(data, bookIds) {
 
 function apiLocalPDFData(local) { DeviceData.local = local; showLocal(); }
 
-function apiAddLocal(openPdfType, info) { DeviceData.local[info.id] = info; showLocal(); showStatus("Added: " + info.fname); }
+function apiAddLocal(openPdfType, info) { DeviceData.local = DeviceData.local || {}; DeviceData.local[info.id] = info; showLocal(); showStatus("Added: " + info.fname); }
 
 function apiAddExistPDF(openPdfType, info) { showStatus("Already added: " + info.fname); }
 
