@@ -163,6 +163,12 @@ namespace Books.Tests
             string id = added.Split("\"id\":")[1].Split(',')[0];
             string saved = AppFile("offline/localPdf/" + id + "lsent.pdf");
             Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(saved));
+            Tap("http://api.getlocalpdfdata");
+            TestDevice.WaitFor(mark, "js: apiLocalPDFData(", "\"" + id + "\":{\"fname\":\"" + id + "lsent.pdf\"");
+            Tap("http://api.openlocalpdf?" + id);
+            TestDevice.WaitFor(mark, "load: file://" + AppFile("offline/viewer.html?edata=" + id));
+            Assert.Equal(File.ReadAllBytes(sent), TestDevice.Http(app.Port, "GET /pdf/ HTTP/1.1\r\n\r\n").Body);
+            Tap("http://api.closepdfwindow");
 
             Tap("http://api.openlocaldel?" + id);
             for (int i = 0; i < 50 && File.Exists(saved); i++)
