@@ -36,6 +36,21 @@ namespace Android.Runtime
 
         static readonly List<object> handles = new List<object> { null };
 
+        /// <summary>
+        /// Class and method ids stay the same for the life of the process, as in a JVM.
+        /// </summary>
+        static readonly Dictionary<string, IntPtr> ids = new Dictionary<string, IntPtr>();
+
+        static IntPtr Id(string key, Func<object> create)
+        {
+            lock (handles)
+            {
+                if (!ids.TryGetValue(key, out IntPtr id))
+                    ids[key] = id = Add(create());
+                return id;
+            }
+        }
+
         static IntPtr Add(object value)
         {
             lock (handles)
@@ -55,25 +70,14 @@ namespace Android.Runtime
 
         internal static IntPtr NewObject(string className) => Add(new JavaObject { ClassName = className });
 
-        public static IntPtr FindClass(string classname)
-        {
-            lock (handles)
-            {
-                int index = handles.FindIndex(h => h is JavaClass c && c.Name == classname);
-                return index > 0 ? (IntPtr)index : Add(new JavaClass { Name = classname });
-            }
-        }
+        public static IntPtr FindClass(string classname) => Id(classname, () => new JavaClass { Name = classname });
 
         public static IntPtr GetStaticMethodID(IntPtr jclass, string name, string sig) => GetMethodID(jclass, name, sig);
 
         public static IntPtr GetMethodID(IntPtr jclass, string name, string sig)
         {
             JavaClass owner = Get<JavaClass>(jclass);
-            lock (handles)
-            {
-                int index = handles.FindIndex(h => h is JavaMethod m && m.Class == owner && m.Name == name && m.Signature == sig);
-                return index > 0 ? (IntPtr)index : Add(new JavaMethod { Class = owner, Name = name, Signature = sig });
-            }
+            return Id(owner.Name + "." + name + sig, () => new JavaMethod { Class = owner, Name = name, Signature = sig });
         }
 
         public static IntPtr NewString(string text) => Add(text);
