@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Android.App;
 using Android.Content;
+using Android.Content.PM;
 using Android.OS;
 using AppMetrica.Android;
 using Books.AppMetrica;
@@ -13,8 +14,12 @@ using Xamarin.Forms;
 namespace Books.Droid
 {
     /// <summary>
-    /// The launcher activity. It also receives PDFs that other apps hand over by an Intent.
+    /// The launcher activity. It also receives PDFs that other apps hand over by an Intent, and
+    /// links to the shop (app links).
     /// </summary>
+    [Activity(Label = "Books", Theme = "@style/MainTheme", MainLauncher = true, LaunchMode = LaunchMode.SingleTask, Exported = true)]
+    [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryDefault }, DataMimeType = "application/pdf")]
+    [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable }, DataScheme = "https", DataHost = "bookshop.example")]
     public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         protected override void OnCreate(Bundle savedInstanceState)

@@ -2,6 +2,7 @@
 // call. One main thread (the main looper) runs posted work in order; toasts print "toast: TEXT".
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -45,6 +46,42 @@ namespace Android.App
 
         public void CallActivityOnPause(Activity activity) => activity.OnPause();
     }
+
+    /// <summary>
+    /// Declares an activity; the build writes its manifest entry from it.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ActivityAttribute : Attribute
+    {
+        public string Label { get; set; }
+
+        public string Theme { get; set; }
+
+        public bool MainLauncher { get; set; }
+
+        public Content.PM.LaunchMode LaunchMode { get; set; }
+
+        public bool Exported { get; set; }
+    }
+
+    /// <summary>
+    /// An intent filter of the activity it is put on.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions) { Actions = actions; }
+
+        public string[] Actions { get; }
+
+        public string[] Categories { get; set; }
+
+        public string DataMimeType { get; set; }
+
+        public string DataScheme { get; set; }
+
+        public string DataHost { get; set; }
+    }
 }
 
 namespace Android.Content
@@ -73,6 +110,8 @@ namespace Android.Content
     {
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
+        public const string CategoryDefault = "android.intent.category.DEFAULT";
+        public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
 
         public Intent(string action, Net.Uri uri = null)
         {
@@ -90,6 +129,11 @@ namespace Android.Content
     }
 }
 
+namespace Android.Content.PM
+{
+    public enum LaunchMode { Multiple, SingleTop, SingleTask, SingleInstance }
+}
+
 namespace Android.Net
 {
     public class Uri
@@ -101,6 +145,8 @@ namespace Android.Net
         public static Uri Parse(string uriString) => new Uri(new System.Uri(uriString));
 
         public string Scheme => uri.Scheme;
+
+        public string Host => uri.Host;
 
         public string Path => System.Uri.UnescapeDataString(uri.AbsolutePath);
 
@@ -200,6 +246,26 @@ namespace Android.Provider
             /// </summary>
             public static string GetString(Content.ContentResolver resolver, string name) => name == "device_name" ? Environment.MachineName : null;
         }
+    }
+}
+
+namespace Android.Webkit
+{
+    /// <summary>
+    /// The MIME types of the file extensions the device knows.
+    /// </summary>
+    public class MimeTypeMap
+    {
+        readonly Dictionary<string, string> types = new Dictionary<string, string>
+        {
+            ["pdf"] = "application/pdf",
+            ["txt"] = "text/plain",
+            ["html"] = "text/html",
+        };
+
+        public static MimeTypeMap Singleton { get; } = new MimeTypeMap();
+
+        public string GetMimeTypeFromExtension(string extension) => types.GetValueOrDefault(extension.ToLowerInvariant());
     }
 }
 

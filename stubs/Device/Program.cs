@@ -1,12 +1,16 @@
-// Stand-in for the Android device that runs the app: it starts MainActivity as the launcher icon
-// does, then reads one command a line from standard input (see README).
+// Stand-in for the Android device that runs the app: it starts the activity declared
+// [Activity(MainLauncher = true)] as the launcher icon does, then reads one command a line from
+// standard input (see README). It delivers an Intent only to an activity filter that matches it.
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Books.Droid;
+using Android.Webkit;
+using Xamarin.Forms.Platform.Android;
 
 namespace Device
 {
@@ -14,7 +18,7 @@ namespace Device
     {
         static readonly Instrumentation system = new Instrumentation();
         static readonly Handler main = new Handler(Looper.MainLooper);
-        static MainActivity activity;
+        static FormsAppCompatActivity activity;
 
         public static void Main()
         {
@@ -29,7 +33,8 @@ namespace Device
         {
             OnMainThread(() =>
             {
-                activity = new MainActivity { Intent = new Intent(Intent.ActionMain) };
+                activity = (FormsAppCompatActivity)Activator.CreateInstance(LauncherActivity());
+                activity.Intent = new Intent(Intent.ActionMain);
                 system.CallActivityOnCreate(activity, null);
                 system.CallActivityOnResume(activity);
             });
@@ -48,10 +53,7 @@ namespace Device
                     OnMainThread(() => activity.Tap(argument));
                     break;
                 case "view":
-                    Intent intent = argument.Contains("://")
-                        ? new Intent(Intent.ActionView, Android.Net.Uri.Parse(argument))
-                        : new Intent(Intent.ActionView, Android.Net.Uri.Parse(new Uri(Path.GetFullPath(argument)).AbsoluteUri)) { Type = "application/pdf" };
-                    OnMainThread(() => system.CallActivityOnNewIntent(activity, intent));
+                    View(argument);
                     break;
                 case "pick":
                     StandIn.SystemPicker.Next = argument == "" ? null : Path.GetFullPath(argument);
@@ -75,6 +77,53 @@ namespace Device
             }
             return true;
         }
+
+        /// <summary>
+        /// The installed app's activity whose declaration puts it on the launcher.
+        /// </summary>
+        static Type LauncherActivity() =>
+            Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
+                .Select(Load)
+                .Where(assembly => assembly != null && assembly.GetReferencedAssemblies().Any(name => name.Name == "Mono.Android"))
+                .SelectMany(assembly => assembly.GetTypes())
+                .First(type => type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+
+        static Assembly Load(string path)
+        {
+            try
+            {
+                return Assembly.LoadFrom(path);
+            }
+            catch (BadImageFormatException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// An ACTION_VIEW Intent for a file (with the MIME type of its extension) or a URL reaches the
+        /// activity when one of its filters matches; else the browser takes the URL, and a file has no app.
+        /// </summary>
+        static void View(string argument)
+        {
+            bool isUrl = argument.Contains("://");
+            Intent intent = isUrl
+                ? new Intent(Intent.ActionView, Android.Net.Uri.Parse(argument))
+                : new Intent(Intent.ActionView, Android.Net.Uri.Parse(new Uri(Path.GetFullPath(argument)).AbsoluteUri))
+                {
+                    Type = MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(argument).TrimStart('.'))
+                };
+            if (activity.GetType().GetCustomAttributes<IntentFilterAttribute>().Any(filter => Matches(filter, intent)))
+                OnMainThread(() => system.CallActivityOnNewIntent(activity, intent));
+            else
+                Console.WriteLine((isUrl ? "browser: " : "no app: ") + argument);
+        }
+
+        static bool Matches(IntentFilterAttribute filter, Intent intent) =>
+            filter.Actions.Contains(intent.Action)
+            && (intent.Type != null
+                ? filter.DataMimeType == intent.Type
+                : filter.DataScheme == intent.Data.Scheme && (filter.DataHost == null || filter.DataHost == intent.Data.Host));
 
         static void OnMainThread(Action action)
         {

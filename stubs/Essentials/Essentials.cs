@@ -200,7 +200,14 @@ namespace Xamarin.Essentials
 
     public class FilePickerFileType
     {
-        public static readonly FilePickerFileType Pdf = new FilePickerFileType();
+        public static readonly FilePickerFileType Pdf = new FilePickerFileType("application/pdf");
+
+        readonly string mimeType;
+
+        FilePickerFileType(string mimeType) { this.mimeType = mimeType; }
+
+        internal bool IsTypeOf(string path) =>
+            Android.Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(path).TrimStart('.')) == mimeType;
     }
 
     public class PickOptions
@@ -225,13 +232,15 @@ namespace Xamarin.Essentials
     public static class FilePicker
     {
         /// <summary>
-        /// The system picker returns the file set by the device's "pick", once; none: cancelled.
+        /// The system picker returns the file set by the device's "pick", once, when it is of the
+        /// type asked for; none, or another type: cancelled.
         /// </summary>
         public static Task<FileResult> PickAsync(PickOptions options = null)
         {
             string picked = StandIn.SystemPicker.Next;
             StandIn.SystemPicker.Next = null;
-            return Task.FromResult(picked == null ? null : new FileResult(picked));
+            bool chosen = picked != null && (options?.FileTypes == null || options.FileTypes.IsTypeOf(picked));
+            return Task.FromResult(chosen ? new FileResult(picked) : null);
         }
     }
 

@@ -255,7 +255,7 @@ namespace Books.Tests
             TestDevice.WaitFor(mark, "js: theDevice.doStoreData()");
             Program.Run("resume");
             Assert.StartsWith("HTTP/1.1 200", TestDevice.Http(app.Port, "GET /scripts/version.js HTTP/1.1\r\n\r\n").Head);
-            Program.Run("view https://example.org/app#shelf=2");
+            Program.Run("view https://bookshop.example/#shelf=2");
             TestDevice.WaitFor(mark, "load: http://127.0.0.1:" + app.Port + "/index2_8tkcoJXLzL8H7UtvDBUr.html?", "#shelf=2");
             Program.Run("back");
             TestDevice.WaitFor(mark, "js: apiBack()");
