@@ -16,17 +16,17 @@ namespace Books {
         public class BookDownloaderData {
             /// <summary>
             /// Each change swaps in a new immutable list, so a caller enumerating the old list is
-            /// unaffected by concurrent adds or removes.
+            /// unaffected by concurrent adds or removes, and no change made at the same time is lost.
             /// </summary>
             public ImmutableList<BookDownloadInfo> DownloadList = ImmutableList<BookDownloadInfo>.Empty;
             public void Add(BookDownloadInfo val) {
-                DownloadList = DownloadList.Add(val);
+                ImmutableInterlocked.Update(ref DownloadList, list => list.Add(val));
             }
             public void Remove(BookDownloadInfo val) {
-                DownloadList = DownloadList.Remove(val);
+                ImmutableInterlocked.Update(ref DownloadList, list => list.Remove(val));
             }
             public void RemoveAll(Predicate<BookDownloadInfo> val) {
-                DownloadList = DownloadList.RemoveAll(val);
+                ImmutableInterlocked.Update(ref DownloadList, list => list.RemoveAll(val));
             }
         }
 
@@ -293,7 +293,7 @@ namespace Books {
         /// Removal matches by reference equality unless BookDownloadInfo overrides Equals.
         /// </summary>
         public void RemoveBookFromList(BookDownloadInfo b) {
-            Data.DownloadList = Data.DownloadList.Remove(b);
+            Data.Remove(b);
             DataStorageHelper.Save(dataFileName, Data);
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -100,9 +101,12 @@ namespace Books
             WriteTextFile(to, text);
         }
 
-        public static void ReplaceInFile(string path, string oldValue, string newValue)
+        /// <summary>
+        /// Replaces every match of the regular expression pattern in the file.
+        /// </summary>
+        public static void ReplaceInFile(string path, string pattern, string replacement)
         {
-            WriteTextFile(path, File.ReadAllText(FullPath(path)).Replace(oldValue, newValue));
+            WriteTextFile(path, Regex.Replace(File.ReadAllText(FullPath(path)), pattern, replacement));
         }
 
         /// <summary>

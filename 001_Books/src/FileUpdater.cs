@@ -111,11 +111,10 @@ namespace Books
 						{
 							DependencyService.Get<IMessage>().ShortAlert("Install Update");
 							CopyFilesFromUpdate(updatedFiles);
-							// This compares the "update" folder after the files were moved out of
-							// it, so a listed file that is no longer there makes the check fail.
-							// That failure triggers the second copy and the check of "offline",
-							// which falls back to the bundled assets.
-							if (!FileAccessRetry(() => IsMD5Valid("update", updatedFiles), 3))
+							// The installed files are checked in "offline", against the list just
+							// installed there. A failure triggers the second copy of what is left in
+							// "update" and a second check, which falls back to the bundled assets.
+							if (!FileAccessRetry(() => IsMD5Valid("offline", updatedFiles), 3))
 							{
 								Crashes.TrackError(new Exception("Files MD5 are incorrect after Update - Retry CopyFilesFromUpdate"));
 								CopyFilesFromUpdate(updatedFiles);
@@ -172,7 +171,7 @@ namespace Books
 
 						Dictionary<string, string> md5ClientIndex = null;
 						// If all retries fail, the index stays null and the loop below throws into
-						// the catch, so the callback is not called.
+						// the catch, which reports no refresh.
 						FileAccessRetry(delegate
 						{
 							md5ClientIndex = FileHelper.GatherLocalFilesMD5(serverFiles.Select(t => t[0]).ToList(), "update");
@@ -199,9 +198,10 @@ namespace Books
 					catch (Exception e)
 					{
 						Crashes.TrackError(e);
+						downloadedCallback(false);
 					}
 
-				}, error => { }, noSpaceCallback, token);
+				}, error => { downloadedCallback(false); }, noSpaceCallback, token);
 
 
 		}
@@ -395,9 +395,9 @@ namespace Books
 						continue;
 					}
 
-					// Reached only when a move fails all its retries. The remaining files stay in
-					// "update", yet the list file below is still moved into "offline".
-					break;
+					// Reached only when a move fails all its retries. The remaining files and the
+					// list file stay in "update", so a later check installs them again.
+					return;
 				}
 			}
 			FileAccessRetry(delegate

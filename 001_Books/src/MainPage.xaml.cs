@@ -300,9 +300,9 @@ namespace Books
                 }
                 else
                 {
-                    // Any URL that is neither a local file nor the loopback server opens in the
-                    // system browser and is never loaded inside the app.
-                    if ((e.Url.IndexOf("file:") == -1) && (e.Url.IndexOf("127.0.0.1") == -1)) //that is not allowed
+                    // Any URL that does not start as a local file or the loopback server opens in
+                    // the system browser and is never loaded inside the app.
+                    if ((e.Url.IndexOf("file:") != 0) && (e.Url.IndexOf("http://127.0.0.1:") != 0)) //that is not allowed
                     {
                         e.Cancel = true;
                         var url = e.Url;
@@ -503,11 +503,12 @@ namespace Books
             Data.CurrentBookIsLocal = isLocalBook;
 
             MainThread.BeginInvokeOnMainThread(() => {
-                // A fresh GUID is put on the devicedata.js script tag in the viewer file so the
-                // web view loads it again instead of using a cached copy.
+                // A fresh GUID is put on the devicedata.js script address in the viewer file (in
+                // place of any earlier one) so the web view loads it again instead of using a
+                // cached copy.
                 FileHelper.ReplaceInFile("offline/" + viewerPage,
-                    "<script src=\"scripts/devicedata.js\"></script>",
-                    "<script src=\"scripts/devicedata.js?" + Guid.NewGuid().ToString() + "\"></script>");
+                    "scripts/devicedata\\.js[^\"]*\"",
+                    "scripts/devicedata.js?" + Guid.NewGuid().ToString() + "\"");
                 viever = CreateViewer();
                 if (webViewCanLoadLocalFiles) {
                     viever.Source = "file://" + FileSystem.AppDataDirectory + "/offline/" + viewerPage + "?edata=" + param;

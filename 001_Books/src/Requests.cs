@@ -63,7 +63,7 @@ namespace Books
                                     var startTime = DateTime.Now;
                                     int totalData = response.Headers[HttpResponseHeader.ContentLength] != null && response.Headers[HttpResponseHeader.ContentLength] != "0"
                                         ? int.Parse(response.Headers[HttpResponseHeader.ContentLength]) + startedFileSize
-                                        : 1;
+                                        : -1;
                                     string eTag = response.Headers[HttpResponseHeader.ETag];
                                     bool canSendProgress = totalData != -1 && progressCallback != null;
 
@@ -142,7 +142,9 @@ namespace Books
                                 }
                             }
                         }
-                        catch (Exception)
+                        // A cancellation or a lack of space ends the download; other errors get one
+                        // more attempt from the start.
+                        catch (Exception e) when (!(e is OperationCanceledException) && e.Message != "no space")
                         {
                             if (i == 1)
                                 throw new Exception("download error");

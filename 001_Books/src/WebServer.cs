@@ -166,7 +166,7 @@ namespace Books
 								if (contentLength == 0)
 									break;
 							}
-						} while (contentLength > dataSize);
+						} while (n > 0 && contentLength > dataSize);
 
 						string request = UTF8Encoding.UTF8.GetString(fullBuffer);
 
@@ -228,7 +228,7 @@ namespace Books
 							FileNm = Data.GetBookFileName(Data.CurrentBookId);
 						}
 					}
-					if (FileNm != "")
+					if (!string.IsNullOrEmpty(FileNm))
 					{
 						if (Data.CurrentBookIsLocal)
 						{
@@ -263,7 +263,9 @@ namespace Books
 				if (!string.IsNullOrEmpty(rangeString))
 				{
 					from = int.Parse(rangeString.Substring(rangeString.IndexOf('=') + 1, rangeString.IndexOf('-') - rangeString.IndexOf('=') - 1).Trim());
-					to = int.Parse(rangeString.Substring(rangeString.IndexOf('-') + 1).Trim());
+					string toString = rangeString.Substring(rangeString.IndexOf('-') + 1).Trim();
+					// An open-ended range ("bytes=N-") runs to the end of the file.
+					to = toString.Length > 0 ? int.Parse(toString) : FileHelper.LocalFileExists(resource) ? (int)FileHelper.LocalFileSize(resource) - 1 : 0;
 				}
 				if (httpCmd == "GET")
 				{
@@ -320,7 +322,7 @@ namespace Books
 				StringBuilder sb = new StringBuilder();
 				sb.Append("HTTP/1.1 " + code.ToString() + " Not Found\r\n");
 				sb.Append("Accept-Ranges: bytes\r\n");
-				sb.Append("Access-Control-Allow-Origin: *\r\n");
+				sb.Append("Access-Control-Allow-Origin: null\r\n");
 				sb.Append("Content-Length: 0\r\n");
 				sb.Append("Connection: close\r\n");
 				sb.Append("\r\n");
@@ -333,7 +335,7 @@ namespace Books
 				StringBuilder sb = new StringBuilder();
 				sb.Append("HTTP/1.1 " + code.ToString() + " OK\r\n");
 				sb.Append("Accept-Ranges: bytes\r\n");
-				sb.Append("Access-Control-Allow-Origin: *\r\n");
+				sb.Append("Access-Control-Allow-Origin: null\r\n");
 				sb.Append("Content-Length: 0\r\n");
 				sb.Append("Connection: close\r\n");
 				sb.Append("\r\n");
@@ -346,7 +348,7 @@ namespace Books
 				StringBuilder sb = new StringBuilder();
 				sb.Append("HTTP/1.1 204 No Content\r\n");
 				sb.Append("Accept-Ranges: bytes\r\n");
-				sb.Append("Access-Control-Allow-Origin: *\r\n");
+				sb.Append("Access-Control-Allow-Origin: null\r\n");
 				sb.Append("Access-Control-Allow-Methods: GET, OPTIONS\r\n");
 				sb.Append("Access-Control-Allow-Headers: Range\r\n");
 				sb.Append("Connection: close\r\n");
@@ -409,6 +411,9 @@ namespace Books
 						while (!dataFromDiskDone || fromDiskN > decodedN)
 						{
 							dataFromDiskSemaphore.Wait();
+							// Woken by the reader's end with no new chunk.
+							if (fromDiskN == decodedN)
+								break;
 							byte[] buff = dataFromDisk;
 							dataFromDiskSemaphore2.Release(1);
 
@@ -452,7 +457,7 @@ namespace Books
 				sb.Append("Access-Control-Expose-Headers: Accept-Ranges, Content-Length, Content-Range\r\n");
 				sb.Append("Accept-Ranges: bytes\r\n");
 				sb.Append("Cache-Control: max-age=0, public\r\n");
-				sb.Append("Access-Control-Allow-Origin: *\r\n");
+				sb.Append("Access-Control-Allow-Origin: null\r\n");
 				sb.Append("Connection: close\r\n");
 				switch (currentFileExtension.ToLower())
 				{
@@ -499,7 +504,7 @@ namespace Books
 					isWritingPdf = true;
 					fs1 = File.OpenWrite(FileSystem.AppDataDirectory + "/" + currentFileName + "_dec");
 				}
-				while (dataDecodedDone == false || totalSent < len)
+				while (totalSent < len)
 				{
 					// wait for data to send
 					await dataDecodedSemaphore.WaitAsync();
@@ -538,7 +543,7 @@ namespace Books
 				sb.Append("Access-Control-Expose-Headers: Accept-Ranges, Content-Length, Content-Range\r\n");
 				sb.Append("Accept-Ranges: bytes\r\n");
 				sb.Append("Cache-Control: max-age=0, public\r\n");
-				sb.Append("Access-Control-Allow-Origin: *\r\n");
+				sb.Append("Access-Control-Allow-Origin: null\r\n");
 				sb.Append("Connection: close\r\n");
 
 				switch (currentFileExtension.ToLower())
@@ -591,6 +596,8 @@ namespace Books
 							{
 								throw new TimeoutException("stream.WriteAsync timeout");
 							}
+							// Once the header is out, a failure is not retried: the header would go twice.
+							nnn = 0;
 							using (FileStream fs = File.OpenRead(FileSystem.AppDataDirectory + "/" + fname))
 							{
 								fs.Seek(from, SeekOrigin.Begin);
@@ -603,7 +610,7 @@ namespace Books
 										if (total1 >= to - from + 1)
 											break;
 									}
-									asyncWrite = stream.WriteAsync(buff, 0, n);
+									asyncWrite = stream.WriteAsync(buff, 0, to > 0 ? Math.Min(n, to - from + 1 - total1) : n);
 									Task.WaitAny(new Task[] { asyncWrite, Task.Delay(5000) });
 									if (!asyncWrite.IsCompleted)
 									{

@@ -137,6 +137,16 @@ namespace Books.Tests
             Tap("http://api.closepdfwindow");
             TestDevice.WaitFor(mark, "load: about:blank");
             Assert.Equal(1, TestDevice.Count(mark, "load: file://" + AppFile("offline/viewer.html")));
+
+            // Each opening gives the viewer's device data script a new address.
+            string viewer = File.ReadAllText(AppFile("offline/viewer.html"));
+            Assert.Matches("devicedata\\.js\\?[0-9a-f-]{36}\"", viewer);
+            mark = TestDevice.Mark;
+            Tap("http://api.openpdf?17");
+            TestDevice.WaitFor(mark, "load: file://" + AppFile("offline/viewer.html?edata=17"));
+            Assert.NotEqual(viewer, File.ReadAllText(AppFile("offline/viewer.html")));
+            Tap("http://api.closepdfwindow");
+            TestDevice.WaitFor(mark, "load: about:blank");
         }
 
         [Fact]
@@ -206,6 +216,23 @@ namespace Books.Tests
                 Assert.Equal(1, (int)app.App.Data.DeviceData.ebooks[id]["loadStage"]);
                 Assert.Equal(logout, File.Exists(AppFile("offline/e.files/" + id)));
             }
+
+            // Sent back while it downloads: the download is cancelled, not started again.
+            byte[] book = TestDevice.RandomBytes(3000000);
+            lock (app.Server.Files)
+            {
+                app.Server.Files["e.files/20"] = book;
+                foreach (string size in new[] { "H200", "W180", "W300" })
+                    app.Server.Files["e.files/icons/" + size + "/c20.jpg"] = new byte[] { 1 };
+            }
+            string file = AppFile("offline/e.files/20");
+            Store("", Book("20", "20!key!100", size: book.Length));
+            for (int i = 0; i < 300 && !(File.Exists(file) && new FileInfo(file).Length > 0); i++)
+                Thread.Sleep(100);
+            Store("", Book("20", "20!key!100", stage: 1));
+            for (int i = 0; i < 300 && !app.App.Data.Downloader.DownloadList.Any(d => d.bookId == "20" && d.isStopped); i++)
+                Thread.Sleep(100);
+            Assert.False(File.Exists(file));
         }
 
         [Fact]
@@ -243,8 +270,8 @@ namespace Books.Tests
             TestDevice.WaitFor(mark, "browser: https://example.org/page");
             Tap("http://api.openshare?https%3A%2F%2Fexample.org%2Fb&My%20book");
             TestDevice.WaitFor(mark, "share: My book https://example.org/b");
-            Tap("https://example.org/outside");
-            TestDevice.WaitFor(mark, "browser: https://example.org/outside");
+            Tap("https://example.org/outside?via=127.0.0.1");
+            TestDevice.WaitFor(mark, "browser: https://example.org/outside?via=127.0.0.1");
         }
 
         [Fact]

@@ -90,7 +90,7 @@ namespace Books.Tests
             var data = new DeviceDataJson();
             data.local[7] = new LocalPDFFileManager.LocalPDFInfo("7lbook.pdf", 4, "h");
 
-            new LocalPDFFileManager().RemovePDF("7&x", data);
+            Assert.True(new LocalPDFFileManager().RemovePDF("7&x", data));
             Assert.Empty(data.local);
             Assert.False(File.Exists(AppFile("offline/localPdf/7lbook.pdf")));
         }

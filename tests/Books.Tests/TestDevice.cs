@@ -76,7 +76,8 @@ namespace Books.Tests
         }
 
         /// <summary>
-        /// One raw HTTP exchange with the app's local server; the answer's head and body.
+        /// One raw HTTP exchange with the app's local server; the answer's head and all that
+        /// follows it until the server closes.
         /// </summary>
         public static (string Head, byte[] Body) Http(int port, string request)
         {
@@ -89,9 +90,7 @@ namespace Books.Tests
                 stream.CopyTo(answer);
                 byte[] all = answer.ToArray();
                 int end = Encoding.ASCII.GetString(all).IndexOf("\r\n\r\n") + 4;
-                string head = Encoding.ASCII.GetString(all, 0, end);
-                string length = head.Split("\r\n").FirstOrDefault(h => h.StartsWith("Content-Length:"))?.Substring(15);
-                return (head, all.Skip(end).Take(length == null ? all.Length : int.Parse(length)).ToArray());
+                return (Encoding.ASCII.GetString(all, 0, end), all.Skip(end).ToArray());
             }
         }
 
@@ -146,12 +145,21 @@ namespace Books.Tests
                 byte[] body;
                 lock (Files) Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out body);
                 context.Response.StatusCode = body == null ? 404 : 200;
-                if (body != null)
+                // The body goes out in 64 KB pieces, 20 ms apart, as over a slow line; a client that
+                // hangs up ends it.
+                try
                 {
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    if (body != null)
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                        for (int i = 0; i < body.Length; i += 65536, Thread.Sleep(20))
+                            context.Response.OutputStream.Write(body, i, Math.Min(65536, body.Length - i));
+                    }
+                    context.Response.Close();
                 }
-                context.Response.Close();
+                catch (Exception)
+                {
+                }
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -54,6 +55,10 @@ namespace Books.Tests
             Assert.StartsWith("HTTP/1.1 206 Partial Content", part.Head);
             Assert.Contains("Content-Range: bytes 6-11/" + server.Page.Length, part.Head);
             Assert.Equal("<body>", Encoding.UTF8.GetString(part.Body));
+
+            var rest = Get("/servertest/page.html", "6-");
+            Assert.Contains("Content-Range: bytes 6-" + (server.Page.Length - 1) + "/" + server.Page.Length, rest.Head);
+            Assert.Equal(server.Page.Skip(6).ToArray(), rest.Body);
         }
 
         [Fact]
@@ -64,17 +69,34 @@ namespace Books.Tests
         }
 
         [Fact]
-        public void OptionsAllowsRangeRequests()
+        public void OptionsAllowsRangeRequestsFromTheAppsLocalPagesOnly()
         {
-            string head = TestDevice.Http(server.Port, "OPTIONS /servertest/page.html HTTP/1.1\r\n\r\n").Head;
+            string head = TestDevice.Http(server.Port, "OPTIONS /servertest/page.html HTTP/1.1\r\nOrigin: https://example.org\r\n\r\n").Head;
             Assert.StartsWith("HTTP/1.1 204", head);
             Assert.Contains("Access-Control-Allow-Headers: Range", head);
+            Assert.Contains("Access-Control-Allow-Origin: null\r\n", head);
+        }
+
+        [Fact]
+        public void PostEndedBeforeItsBodyIsAnswered()
+        {
+            using (var client = new TcpClient("127.0.0.1", server.Port))
+            using (var stream = client.GetStream())
+            {
+                byte[] request = Encoding.ASCII.GetBytes("POST /servertest/x.js HTTP/1.1\r\nContent-Length: 100\r\n\r\n0123456789");
+                stream.Write(request, 0, request.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                stream.ReadTimeout = 5000;
+                Assert.StartsWith("HTTP/1.1 200", new StreamReader(stream).ReadLine());
+            }
         }
 
         [Fact]
         public void PdfIsDecodedWholeAndForRange()
         {
-            Assert.Equal(server.Book, Get("/pdf/").Body);
+            var whole = Get("/pdf/");
+            Assert.Equal(server.Book, whole.Body);
+            Assert.Contains("Access-Control-Allow-Origin: null\r\n", whole.Head);
 
             var part = Get("/pdf/", "70001-150000");
             Assert.StartsWith("HTTP/1.1 206", part.Head);

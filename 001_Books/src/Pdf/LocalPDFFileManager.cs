@@ -235,6 +235,7 @@ namespace Books.Pdf
                     deviceData.local.Remove(id);
                     Save(deviceData.local);
                     OnRemoveFile?.Invoke(id);
+                    return true;
                 }
             }
 
@@ -518,14 +519,15 @@ namespace Books.Pdf
         {
             if (File.Exists(originalPath))
             {
-                // The opened stream is disposed by the SavePDF copy only when a new file is
-                // written.
-                var fileStream = File.OpenRead(originalPath);
+                // The opened stream is disposed on return, whatever SavePDF made of it.
+                using var fileStream = File.OpenRead(originalPath);
                 string name = Path.GetFileName(originalPath);
                 return SavePDF(fileStream, name, deviceData, isOpenFromIntent);
             }
 
-            return SavePdfResult.exist;
+            OnErrorAddFile?.Invoke(isOpenFromIntent ? OpenPDFType.openFromIntent : OpenPDFType.openFromPicker,
+                ErrorCode.readStream, null);
+            return SavePdfResult.error;
         }
     }
 }
