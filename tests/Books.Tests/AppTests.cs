@@ -5,6 +5,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using Android.Content;
+using Books.Droid.Pdf;
 using Device;
 using Xamarin.Essentials;
 using Xunit;
@@ -165,6 +167,8 @@ namespace Books.Tests
             TestDevice.WaitFor(mark, "js: apiAddExistPDF(\"openFromPicker\"", "lpicked.pdf");
             Tap("http://api.openlocal");
             TestDevice.WaitFor(mark, "js: apiOnErrAddLocalPDF({\"openPdfType\":\"openFromPicker\",\"errorCode\":5})");
+
+            Assert.False(LocalPDFFileSubscribeAndroid.GetContent(new Intent(Intent.ActionView) { Type = "application/pdf" }, null, out _, out _));
 
             string sent = Path.Combine(Path.GetTempPath(), "sent.pdf");
             File.WriteAllBytes(sent, TestDevice.RandomBytes(3000));

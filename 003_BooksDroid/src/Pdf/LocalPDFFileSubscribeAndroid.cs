@@ -22,8 +22,9 @@ namespace Books.Droid.Pdf
                 (Intent.ActionView.Equals(intent.Action) && intent.Data != null)
                 )
             {
+                // A PDF type may come without a data URI; there is then nothing to open.
                 var uri = intent.Data;
-                if (!String.IsNullOrEmpty(uri.Path))
+                if (!String.IsNullOrEmpty(uri?.Path))
                 {
                     var resolver = context.ContentResolver;
                     fileStream = resolver.OpenInputStream(uri);
