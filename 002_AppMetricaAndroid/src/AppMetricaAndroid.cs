@@ -69,6 +69,8 @@ public class AppMetricaAndroid : Books.AppMetrica.IAppMetrica
     {
         var appMetricaClass = JNIEnv.FindClass("io/appmetrica/analytics/AppMetrica");
         SetUserProfileID(userID, appMetricaClass);
+        // FindClass gives a global reference; each call releases its own.
+        JNIEnv.DeleteGlobalRef(appMetricaClass);
 
     }
 
@@ -88,6 +90,7 @@ public class AppMetricaAndroid : Books.AppMetrica.IAppMetrica
         __args[1] = new JValue(new Java.Lang.String("{}"));
 
         JNIEnv.CallStaticVoidMethod(appMetricaClass, methodReportEvent, __args);
+        JNIEnv.DeleteGlobalRef(appMetricaClass);
     }
 
     public void ReportEvent(string message)
@@ -101,5 +104,6 @@ public class AppMetricaAndroid : Books.AppMetrica.IAppMetrica
         __args[1] = new JValue(new Java.Lang.String("{}"));
 
         JNIEnv.CallStaticVoidMethod(appMetricaClass, methodReportEvent, __args);
+        JNIEnv.DeleteGlobalRef(appMetricaClass);
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the Java side of Xamarin.Android: JNI (Android.Runtime) and java.lang objects.
 // JNIEnv keeps a table of handles (classes, method ids, strings, objects); a static call on the
 // AppMetrica class prints "appmetrica: method(args)" in place of the library in the APK.
+// FindClass hands out a global reference that lives until DeleteGlobalRef; as on ART, at most
+// 51200 live at once, and one more is refused.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,7 +39,7 @@ namespace Android.Runtime
         static readonly List<object> handles = new List<object> { null };
 
         /// <summary>
-        /// Class and method ids stay the same for the life of the process, as in a JVM.
+        /// Method ids stay the same for the life of the process, as in a JVM.
         /// </summary>
         static readonly Dictionary<string, IntPtr> ids = new Dictionary<string, IntPtr>();
 
@@ -70,7 +72,29 @@ namespace Android.Runtime
 
         internal static IntPtr NewObject(string className) => Add(new JavaObject { ClassName = className });
 
-        public static IntPtr FindClass(string classname) => Id(classname, () => new JavaClass { Name = classname });
+        const int GlobalRefLimit = 51200;
+        static int globalRefs;
+
+        public static IntPtr FindClass(string classname)
+        {
+            lock (handles)
+            {
+                if (globalRefs == GlobalRefLimit)
+                    throw new InvalidOperationException("JNI ERROR (app bug): global reference table overflow (max=" + GlobalRefLimit + ")");
+                globalRefs++;
+                return Add(new JavaClass { Name = classname });
+            }
+        }
+
+        public static void DeleteGlobalRef(IntPtr handle)
+        {
+            lock (handles)
+            {
+                if (handles[(int)handle] != null)
+                    globalRefs--;
+                handles[(int)handle] = null;
+            }
+        }
 
         public static IntPtr GetStaticMethodID(IntPtr jclass, string name, string sig) => GetMethodID(jclass, name, sig);
 

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Android.Content;
+using Books.AppMetrica;
 using Books.Droid.Pdf;
 using Device;
 using Xamarin.Essentials;
@@ -268,6 +269,11 @@ namespace Books.Tests
         public void OtherCommandsReachAppMetricaBrowserAndShare()
         {
             int mark = TestDevice.Mark;
+            // Each event gives back the JNI reference it takes, so more events than the global
+            // reference table holds still go through.
+            var appMetrica = Xamarin.Forms.DependencyService.Get<IAppMetrica>();
+            for (int i = 0; i < 51200; i++)
+                appMetrica.ReportEvent("PageTurned");
             Tap("http://api.openmetrika?ShelfOpened");
             TestDevice.WaitFor(mark, "appmetrica: reportEvent(ShelfOpened, {})");
             Tap("http://api.openweb?https://example.org/page");
