@@ -92,7 +92,7 @@ namespace Android.Runtime
             {
                 if (handles[(int)handle] != null)
                     globalRefs--;
-                handles[(int)handle] = null;
+                DeleteLocalRef(handle);
             }
         }
 

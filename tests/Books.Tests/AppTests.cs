@@ -111,8 +111,7 @@ namespace Books.Tests
             try
             {
                 Store("", Book("15", "15!shopkey!100", 0, 100, 2, coded.Length), Book("16", "16!key!100"));
-                for (int i = 0; i < 300 && !app.App.Data.Downloader.DownloadList.Any(d => d.bookId == "16" && d.isStopped); i++)
-                    Thread.Sleep(100);
+                TestDevice.WaitUntil(() => app.App.Data.Downloader.DownloadList.Any(d => d.bookId == "16" && d.isStopped));
                 mark = TestDevice.Mark;
                 TestDevice.WaitFor(mark, "js: if(window.apiSetWarns) apiSetWarns(0,", ",1)");
                 Assert.DoesNotContain(app.App.Data.Downloader.DownloadList, d => d.bookId == "15");
@@ -232,11 +231,9 @@ namespace Books.Tests
             }
             string file = AppFile("offline/e.files/20");
             Store("", Book("20", "20!key!100", size: book.Length));
-            for (int i = 0; i < 300 && !(File.Exists(file) && new FileInfo(file).Length > 0); i++)
-                Thread.Sleep(100);
+            TestDevice.WaitUntil(() => File.Exists(file) && new FileInfo(file).Length > 0);
             Store("", Book("20", "20!key!100", stage: 1));
-            for (int i = 0; i < 300 && !app.App.Data.Downloader.DownloadList.Any(d => d.bookId == "20" && d.isStopped); i++)
-                Thread.Sleep(100);
+            TestDevice.WaitUntil(() => app.App.Data.Downloader.DownloadList.Any(d => d.bookId == "20" && d.isStopped));
             Assert.False(File.Exists(file));
         }
 

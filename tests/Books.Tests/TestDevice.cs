@@ -53,6 +53,15 @@ namespace Books.Tests
             throw new TimeoutException("no line '" + prefix + "' with " + string.Join(", ", parts));
         }
 
+        /// <summary>
+        /// Waits, as WaitFor does, until condition holds; the caller asserts what follows.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                Thread.Sleep(100);
+        }
+
         public static int Count(int mark, string prefix)
         {
             lock (lines) return lines.Skip(mark).Count(l => l.StartsWith(prefix));
