@@ -36,28 +36,26 @@ namespace Books
                 var book_title = "book title";
                 prinoriaReset(cp, vs, book_title);
                 prinoria.begin = begin;
-                string k1 = prinoria.cp;
                 PdfDecoderData memory = prinoria;
                 memory.i = new byte[256];
-                int begin2 = prinoria.begin;
                 byte tempSwap;
-                int qps = 0 - (begin2 % prinoria.vs);
-                for (int resetSharedBytePointer = begin2 + qps; resetSharedBytePointer < begin2 + t.Length; ++resetSharedBytePointer)
+                // Decoding starts at the beginning of the key block that holds begin.
+                for (int position = begin - begin % prinoria.vs; position < begin + t.Length; ++position)
                 {
-                    if (resetSharedBytePointer % prinoria.vs == 0)
+                    if (position % prinoria.vs == 0)
                     {
-                        this.ksa(k1, resetSharedBytePointer, memory);
+                        this.ksa(prinoria.cp, position, memory);
                     }
                     tempSwap = memory.i[memory.s];
-                    memory.n = memory.i[((int)memory.n + tempSwap) % 256];
-                    if (resetSharedBytePointer - begin2 >= 0)
+                    memory.n = memory.i[(memory.n + tempSwap) % 256];
+                    if (position - begin >= 0)
                     {
-                        t[resetSharedBytePointer - begin2] =
-                            (byte)((int)t[resetSharedBytePointer - begin2] ^
-                                (int)memory.i[(((int)memory.i[(int)memory.i[(int)memory.n]]) + 1) % 256]);
+                        t[position - begin] =
+                            (byte)(t[position - begin] ^
+                                memory.i[(memory.i[memory.i[memory.n]] + 1) % 256]);
                     }
-                    memory.i[memory.s] = memory.i[(int)memory.n];
-                    memory.i[(int)memory.n] = tempSwap;
+                    memory.i[memory.s] = memory.i[memory.n];
+                    memory.i[memory.n] = tempSwap;
                     memory.s = (byte)(memory.s + 1);
                 }
             }
@@ -66,29 +64,29 @@ namespace Books
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
             }
         }
-        public void ksa(string k1, int k2, PdfDecoderData memory)
+        public void ksa(string key, int position, PdfDecoderData memory)
         {
-            byte[] k14 = new byte[256];
-            string str = k2.ToString() ?? "";
-            for (int resetSharedBytePointer = 0; resetSharedBytePointer < k1.Length; ++resetSharedBytePointer)
+            byte[] blockKey = new byte[256];
+            string positionText = position.ToString();
+            for (int k = 0; k < key.Length; ++k)
             {
-                k14[resetSharedBytePointer] = (byte)(((int)k1[resetSharedBytePointer]) ^ str[resetSharedBytePointer % str.Length]);
+                blockKey[k] = (byte)(key[k] ^ positionText[k % positionText.Length]);
             }
-            int phraseSize = 0;
+            int index = 0;
             int count = 0;
             byte tempSwap;
-            for (phraseSize = 0; phraseSize < 256; ++phraseSize)
+            for (index = 0; index < 256; ++index)
             {
-                memory.i[phraseSize] = (byte)phraseSize;
+                memory.i[index] = (byte)index;
             }
             for (int i = 0; i < 3; i++)
             {
-                for (phraseSize = 0; phraseSize < 256; ++phraseSize)
+                for (index = 0; index < 256; ++index)
                 {
-                    count = ((count + (int)memory.i[phraseSize] + (int)k14[phraseSize % k1.Length])
+                    count = ((count + memory.i[index] + blockKey[index % key.Length])
                         % 256);
-                    tempSwap = memory.i[phraseSize];
-                    memory.i[phraseSize] = memory.i[count];
+                    tempSwap = memory.i[index];
+                    memory.i[index] = memory.i[count];
                     memory.i[count] = tempSwap;
                 }
             }
@@ -106,7 +104,7 @@ namespace Books
         public void prinoriaReset(string cp, int vs, string nm)
         {
             prinoria.cp = cp;
-            prinoria.vs = vs / 1 + g_vs;
+            prinoria.vs = vs + g_vs;
             prinoria.begin = 0;
             prinoria.i = new byte[0];
             prinoria.title = nm;
