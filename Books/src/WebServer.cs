@@ -111,7 +111,6 @@ namespace Books
 			private static bool isWritingPdf;
 			private DateTime t0 = DateTime.Now;
 			private int ChunkSize = 65536;
-			public static int ttt;
 
 			public ListenerProcess(EbookData data)
 			{
@@ -143,10 +142,10 @@ namespace Books
 										string s = ASCIIEncoding.ASCII.GetString(buffer);
 										if (s.IndexOf("POST") == 0)
 										{
-											string tmp = "content-length:";
-											int n1 = s.ToLower().IndexOf(tmp);
-											string tmps = s.Substring(n1 + tmp.Length, s.IndexOf('\r', n1) - (n1 + tmp.Length));
-											contentLength = int.Parse(tmps);
+											string lengthHeader = "content-length:";
+											int lengthIndex = s.ToLower().IndexOf(lengthHeader);
+											string lengthText = s.Substring(lengthIndex + lengthHeader.Length, s.IndexOf('\r', lengthIndex) - (lengthIndex + lengthHeader.Length));
+											contentLength = int.Parse(lengthText);
 											dataSize = n - s.IndexOf("\r\n\r\n") - 4;
 										}
 									}
@@ -202,7 +201,7 @@ namespace Books
 
 				if (resource.Contains('#'))
 					resource = resource.Split('#')[0];
-				string FileNm = null;
+				string bookFileName = null;
 				if (resource == "/pdf/")
 				{
 					if (Data.CurrentBookId == null)
@@ -217,7 +216,7 @@ namespace Books
 						{
 							lock (Data.DeviceData)
 							{
-								LocalPDFFileManager.GetPdfNameById(bookId, Data.DeviceData, out FileNm);
+								LocalPDFFileManager.GetPdfNameById(bookId, Data.DeviceData, out bookFileName);
 							}
 						}
 					}
@@ -225,18 +224,18 @@ namespace Books
 					{
 						lock (Data.DeviceData)
 						{
-							FileNm = Data.GetBookFileName(Data.CurrentBookId);
+							bookFileName = Data.GetBookFileName(Data.CurrentBookId);
 						}
 					}
-					if (!string.IsNullOrEmpty(FileNm))
+					if (!string.IsNullOrEmpty(bookFileName))
 					{
 						if (Data.CurrentBookIsLocal)
 						{
-							resource = Path.Combine("offline/localPdf", FileNm);
+							resource = Path.Combine("offline/localPdf", bookFileName);
 						}
 						else
 						{
-							resource = "offline/e.files/" + FileHelper.getPDFEntryName(FileNm);
+							resource = "offline/e.files/" + FileHelper.getPDFEntryName(bookFileName);
 						}
 					}
 					else
@@ -271,15 +270,15 @@ namespace Books
 				{
 					if (FileHelper.LocalFileExists(resource))
 					{
-						if (string.IsNullOrEmpty(FileNm))
+						if (string.IsNullOrEmpty(bookFileName))
 						{
 							await SendDataFromDisc(resource, client, cancelTokenSource.Token);
 						}
 						else
 						{
 							total = (int)FileHelper.LocalFileSize(resource);
-							if (FileNm != null)
-								ChunkSize = PdfDecoder.GetChunkSize(FileNm) * 40;
+							if (bookFileName != null)
+								ChunkSize = PdfDecoder.GetChunkSize(bookFileName) * 40;
 
 							if (to > 0)
 								ChunkSize = to - from + 1;
@@ -287,7 +286,7 @@ namespace Books
 							client.NoDelay = false;
 
 							ReadLocalFileToQueue(resource, cancelTokenSource.Token);
-							DecodeFileToQueue(FileNm, cancelTokenSource.Token);
+							DecodeFileToQueue(bookFileName, cancelTokenSource.Token);
 							await SendData(client, cancelTokenSource.Token);
 						}
 					}
@@ -326,8 +325,8 @@ namespace Books
 				sb.Append("Content-Length: 0\r\n");
 				sb.Append("Connection: close\r\n");
 				sb.Append("\r\n");
-				byte[] ss = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
-				await client.GetStream().WriteAsync(ss, 0, ss.Length);
+				byte[] headerBytes = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
+				await client.GetStream().WriteAsync(headerBytes, 0, headerBytes.Length);
 			}
 
 			private async Task SendOK(TcpClient client, int code = 200)
@@ -339,8 +338,8 @@ namespace Books
 				sb.Append("Content-Length: 0\r\n");
 				sb.Append("Connection: close\r\n");
 				sb.Append("\r\n");
-				byte[] ss = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
-				await client.GetStream().WriteAsync(ss, 0, ss.Length);
+				byte[] headerBytes = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
+				await client.GetStream().WriteAsync(headerBytes, 0, headerBytes.Length);
 			}
 
 			private async Task SendOptions(TcpClient client)
@@ -353,8 +352,8 @@ namespace Books
 				sb.Append("Access-Control-Allow-Headers: Range\r\n");
 				sb.Append("Connection: close\r\n");
 				sb.Append("\r\n");
-				byte[] ss = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
-				await client.GetStream().WriteAsync(ss, 0, ss.Length);
+				byte[] headerBytes = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
+				await client.GetStream().WriteAsync(headerBytes, 0, headerBytes.Length);
 			}
 
 			public void ReadLocalFileToQueue(string fname, CancellationToken cancelToken)
@@ -366,13 +365,13 @@ namespace Books
 						try
 						{
 							fs.Seek(from, SeekOrigin.Begin);
-							int n = 0, total1 = 0;
+							int n = 0, totalRead = 0;
 							byte[] buff = new byte[ChunkSize];
 							while ((n = fs.Read(buff, 0, buff.Length)) > 0)
 							{
 								if (to > 0)
 								{
-									if (total1 >= to - from + 1)
+									if (totalRead >= to - from + 1)
 										break;
 								}
 								var bb = new byte[n];
@@ -380,7 +379,7 @@ namespace Books
 								dataFromDiskSemaphore2.Wait();
 								dataFromDisk = bb;
 								fromDiskN++;
-								total1 += n;
+								totalRead += n;
 								dataFromDiskSemaphore.Release(1);
 
 								if (cancelToken.IsCancellationRequested)
@@ -494,9 +493,9 @@ namespace Books
 				int len = to == 0 ? total : to - from + 1;
 				sb.Append(string.Format("Content-Length: {0}\r\n", len));
 				sb.Append("\r\n");
-				byte[] ss = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
+				byte[] headerBytes = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
 				NetworkStream stream = client.GetStream();
-				await stream.WriteAsync(ss, 0, ss.Length);
+				await stream.WriteAsync(headerBytes, 0, headerBytes.Length);
 				await stream.FlushAsync();
 				FileStream fs1 = null;
 				if (isCodedPdf && to == 0)
@@ -581,55 +580,55 @@ namespace Books
 				var len = to == 0 ? total : (to - from + 1);
 				sb.Append(string.Format("Content-Length: {0}\r\n", len));
 				sb.Append("\r\n");
-				byte[] ss = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
+				byte[] headerBytes = ASCIIEncoding.ASCII.GetBytes(sb.ToString());
 				using (NetworkStream stream = client.GetStream())
 				{
 					stream.WriteTimeout = 5000;
-					int nnn = 3;
-					while (nnn > 0)
+					int attemptsLeft = 3;
+					while (attemptsLeft > 0)
 					{
 						try
 						{
-							var asyncWrite = stream.WriteAsync(ss, 0, ss.Length);
+							var asyncWrite = stream.WriteAsync(headerBytes, 0, headerBytes.Length);
 							Task.WaitAny(new Task[] { asyncWrite, Task.Delay(5000) });
 							if (!asyncWrite.IsCompleted)
 							{
 								throw new TimeoutException("stream.WriteAsync timeout");
 							}
 							// Once the header is out, a failure is not retried: the header would go twice.
-							nnn = 0;
+							attemptsLeft = 0;
 							using (FileStream fs = File.OpenRead(FileSystem.AppDataDirectory + "/" + fname))
 							{
 								fs.Seek(from, SeekOrigin.Begin);
-								int n = 0, total1 = 0;
+								int n = 0, totalRead = 0;
 								byte[] buff = new byte[ChunkSize];
 								while ((n = fs.Read(buff, 0, buff.Length)) > 0)
 								{
 									if (to > 0)
 									{
-										if (total1 >= to - from + 1)
+										if (totalRead >= to - from + 1)
 											break;
 									}
-									asyncWrite = stream.WriteAsync(buff, 0, to > 0 ? Math.Min(n, to - from + 1 - total1) : n);
+									asyncWrite = stream.WriteAsync(buff, 0, to > 0 ? Math.Min(n, to - from + 1 - totalRead) : n);
 									Task.WaitAny(new Task[] { asyncWrite, Task.Delay(5000) });
 									if (!asyncWrite.IsCompleted)
 									{
 										throw new TimeoutException("stream.WriteAsync timeout");
 									}
 									asyncWrite = stream.FlushAsync();
-									nnn = 0;
+									attemptsLeft = 0;
 									if (cancelToken.IsCancellationRequested)
 										break;
-									total1 += n;
+									totalRead += n;
 									if (cancelToken.IsCancellationRequested)
 										break;
 								}
 							}
-							nnn = 0;
+							attemptsLeft = 0;
 						}
 						catch (Exception)
 						{
-							nnn--;
+							attemptsLeft--;
 						}
 					}
 				}
