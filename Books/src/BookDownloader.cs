@@ -66,8 +66,8 @@ namespace Books {
         private void onTimer(object state) {
             // Only one download runs at a time: a new one starts only when no entry is started and
             // not stopped.
-            int isAnyStartedAndNonStopped = DownloadList.Where(t => t.isStarted && !t.isStopped).Count();
-            if (isAnyStartedAndNonStopped == 0 && !data.noDataLoaded) {
+            int runningCount = DownloadList.Where(t => t.isStarted && !t.isStopped).Count();
+            if (runningCount == 0 && !data.noDataLoaded) {
                 BookDownloadInfo tmpdb = null;
 
                 // Fresh entries (never started, never stopped, zero progress) come before retries,
@@ -190,8 +190,8 @@ namespace Books {
                     data.DeviceData.ebooks.SetItemValue(bookId, "isCoverLoaded", 1);
                 }
                 dbook.isCoverLoaded = 1;
-                bool isTired = data.DeviceData.ebooks.GetItemValue<dynamic>(bookId, "ebook_type") == "1";
-                string pdfFileName2 = data.DeviceData.ebooks.GetItemValue<dynamic>(bookId, "ebook_file_url");
+                bool hasOwnFileUrl = data.DeviceData.ebooks.GetItemValue<dynamic>(bookId, "ebook_type") == "1";
+                string bookFileUrl = data.DeviceData.ebooks.GetItemValue<dynamic>(bookId, "ebook_file_url");
                 // Stage 1 skips downloading the book file. If the file is already on disk with the
                 // expected size (or the book is type 1), it is recorded as fully loaded, and the
                 // entry leaves the queue either way.
@@ -208,7 +208,7 @@ namespace Books {
                         }
                         // Sizes are compared as strings, so the stored size must be plain digits,
                         // e.g. "1048576", with no formatting.
-                        if (FileHelper.LocalFileExists("offline/e.files/" + pdfFileName) && (isTired == true || FileHelper.LocalFileSize("offline/e.files/" + pdfFileName).ToString() == filesize.Trim())) {
+                        if (FileHelper.LocalFileExists("offline/e.files/" + pdfFileName) && (hasOwnFileUrl || FileHelper.LocalFileSize("offline/e.files/" + pdfFileName).ToString() == filesize.Trim())) {
                             lock(data.DeviceData) {
                                 data.DeviceData.ebooks.SetItemValue(bookId, "loadStage", 0);
                                 data.DeviceData.ebooks.SetItemValue(bookId, "loadPercentage", 100);
@@ -223,7 +223,7 @@ namespace Books {
                 progressCallback(0);
                 // Type 1 books download from their own stored URL; others download from the shop
                 // path built from the file name.
-                request.DownloadFileAsync(isTired ? pdfFileName2 : ShopUrl + "e.files/" + pdfFileName, "offline/e.files/" + pdfFileName, progress => {
+                request.DownloadFileAsync(hasOwnFileUrl ? bookFileUrl : ShopUrl + "e.files/" + pdfFileName, "offline/e.files/" + pdfFileName, progress => {
                         if (!DownloadList.Any(t => t.bookId == bookId)) {
                             return;
                         }

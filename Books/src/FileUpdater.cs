@@ -150,10 +150,9 @@ namespace Books
 
 		public void DownloadUpdate(DownloadedCallback downloadedCallback, NoSpaceCallback noSpaceCallback)
 		{
-			CancellationToken token;
+			CancellationToken token = default;
 
 			Request request = new Request();
-			token = default(CancellationToken);
 
 			request.DownloadFileAsync(SiteUrl + "server/" + clientFilesTxtFile,
 				"update/" + clientFilesTxtFile, _ => { }, async isOk =>
@@ -281,7 +280,7 @@ namespace Books
 				return new List<string>();
 
 
-			List<List<string>> serverRemote = (from t in clientFileRemote.Replace("\r", "").Split('\n')
+			List<List<string>> remoteFiles = (from t in clientFileRemote.Replace("\r", "").Split('\n')
 				select t.Split('\t').ToList()
 				into t
 				where !string.IsNullOrEmpty(t[0])
@@ -289,44 +288,40 @@ namespace Books
 
 
 
-			List<List<string>> serverFiles = (from t in clientFileLocal.Replace("\r", "").Split('\n')
+			List<List<string>> localFiles = (from t in clientFileLocal.Replace("\r", "").Split('\n')
 				select t.Split('\t').ToList()
 				into t
 				where !string.IsNullOrEmpty(t[0])
 				select t).ToList();
 
-			Dictionary<string, string> serverFiles2 = new Dictionary<string, string>();
-			foreach (List<string> serverFile in serverFiles)
+			Dictionary<string, string> localChecksums = new Dictionary<string, string>();
+			foreach (List<string> localFile in localFiles)
 			{
 				// When a path appears more than once in the local list, the first entry wins.
-				if (!serverFiles2.ContainsKey(serverFile[0]))
+				if (!localChecksums.ContainsKey(localFile[0]))
 				{
-					serverFiles2.Add(serverFile[0], serverFile[1]);
+					localChecksums.Add(localFile[0], localFile[1]);
 				}    
 			}
 
 			List<string> result = new List<string>();
-			using (List<List<string>>.Enumerator enumerator = serverRemote.GetEnumerator())
+			foreach (List<string> t in remoteFiles)
 			{
-				while (enumerator.MoveNext())
+				// Remote lines without a checksum column are ignored. A path missing from the
+				// local list counts as changed.
+				if (t.Count > 1)
 				{
-					List<string> t = enumerator.Current;
-					// Remote lines without a checksum column are ignored. A path missing from the
-					// local list counts as changed.
-					if (t.Count > 1)
+					bool isOutDated = true;
+					if (localChecksums.ContainsKey(t[0]))
 					{
-						bool isOutDated = true;
-						if (serverFiles2.ContainsKey(t[0]))
-						{
-							string p = serverFiles2[t[0]];
-							isOutDated = p != t[1];
-						}
-						if (isOutDated)
-						{
-							result.Add(t[0]);
-						}
-
+						string p = localChecksums[t[0]];
+						isOutDated = p != t[1];
 					}
+					if (isOutDated)
+					{
+						result.Add(t[0]);
+					}
+
 				}
 			}
 			return result;
@@ -366,39 +361,35 @@ namespace Books
 			// An entry is moved only if it resolves inside both "update" and "offline", because
 			// the same relative name is used on each side of the move.
 			List<List<string>> clientFiles = (from t in FileHelper.ReadLocalTextFile("update/" + clientFilesTxtFile).Replace("\r", "").Split('\n') select t.Split('\t').ToList() into t where !string.IsNullOrEmpty(t[0]) && files.Contains(t[0]) && IsInsideFolder("update", t[0]) && IsInsideFolder("offline", t[0]) select t).ToList();
-			using (List<List<string>>.Enumerator enumerator = clientFiles.GetEnumerator())
+			foreach (List<string> sf in clientFiles)
 			{
-				while (enumerator.MoveNext())
+				// Template files are installed as their "_temp" copy.
+				// CopyHtmlFilesFromTemplates later builds the served file from it with the
+				// port and address replacements applied.
+				if (templateFiles.Contains(sf[0]))
 				{
-					List<string> sf = enumerator.Current;
-					// Template files are installed as their "_temp" copy.
-					// CopyHtmlFilesFromTemplates later builds the served file from it with the
-					// port and address replacements applied.
-					if (templateFiles.Contains(sf[0]))
+					if (FileAccessRetry(delegate
 					{
-						if (FileAccessRetry(delegate
-						{
-							FileHelper.MoveFile("update/" + sf[0], "offline/" + sf[0] + "_temp");
-							return true;
-						}, 3))
-						{
-							continue;
-						}
-
-					}
-					else if (FileAccessRetry(delegate
-						{
-							FileHelper.MoveFile("update/" + sf[0], "offline/" + sf[0]);
-							return true;
-						}, 3))
+						FileHelper.MoveFile("update/" + sf[0], "offline/" + sf[0] + "_temp");
+						return true;
+					}, 3))
 					{
 						continue;
 					}
 
-					// Reached only when a move fails all its retries. The remaining files and the
-					// list file stay in "update", so a later check installs them again.
-					return;
 				}
+				else if (FileAccessRetry(delegate
+					{
+						FileHelper.MoveFile("update/" + sf[0], "offline/" + sf[0]);
+						return true;
+					}, 3))
+				{
+					continue;
+				}
+
+				// Reached only when a move fails all its retries. The remaining files and the
+				// list file stay in "update", so a later check installs them again.
+				return;
 			}
 			FileAccessRetry(delegate
 			{
@@ -436,7 +427,7 @@ namespace Books
 			// The list file is copied first, because the set of files to restore is read from the
 			// copy just written.
 			FileHelper.CopyFileFromAssets("offline/" + clientFilesTxtFile, toFolder + "/" + clientFilesTxtFile);
-			foreach (List<string> p in (from t in FileHelper.ReadLocalTextFile(toFolder + "/" + clientFilesTxtFile).Replace("\r", "").Split('\n') select t.Split('\t').ToList() into t where !string.IsNullOrEmpty(t[0]) select t).ToList<List<string>>())
+			foreach (List<string> p in (from t in FileHelper.ReadLocalTextFile(toFolder + "/" + clientFilesTxtFile).Replace("\r", "").Split('\n') select t.Split('\t').ToList() into t where !string.IsNullOrEmpty(t[0]) select t).ToList())
 			{
 				// Only "offline" holds templates as "_temp". "update" receives them under their
 				// plain names.

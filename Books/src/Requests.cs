@@ -107,29 +107,29 @@ namespace Books
                                         bool isMoreDataToRead = true;
                                         do
                                         {
-                                            int totalRecivedData = await stream.ReadAsync(buffer, 0, bufferSize);
+                                            int bytesRead = await stream.ReadAsync(buffer, 0, bufferSize);
                                             token.ThrowIfCancellationRequested();
 
-                                            if (totalRecivedData == 0)
+                                            if (bytesRead == 0)
                                             {
                                                 isMoreDataToRead = false;
                                             }
                                             else
                                             {
-                                                file.Write(buffer, 0, totalRecivedData);
+                                                file.Write(buffer, 0, bytesRead);
 
-                                                totalRead += totalRecivedData;
+                                                totalRead += bytesRead;
 
                                                 if (canSendProgress)
                                                 {
-                                                    double progress_4 = totalRead * 1d / (totalData * 1d) * 100;
-                                                    if (progress_4 - prevProgress >= 1 && progress_4 > 0 && progress_4 < 100)
+                                                    double progress = totalRead * 1d / (totalData * 1d) * 100;
+                                                    if (progress - prevProgress >= 1 && progress > 0 && progress < 100)
                                                     {
                                                         if ((DateTime.Now - startTime).TotalMilliseconds > 1000)
                                                         {
-                                                            prevProgress = progress_4;
+                                                            prevProgress = progress;
                                                             startTime = DateTime.Now;
-                                                            progressCallback(progress_4);
+                                                            progressCallback(progress);
                                                         }
                                                     }
                                                 }
