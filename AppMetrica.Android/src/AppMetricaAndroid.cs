@@ -41,24 +41,24 @@ public class AppMetricaAndroid : Books.AppMetrica.IAppMetrica
 
         if (appMetricaConfig != IntPtr.Zero)
         {
-            var configConstructor = JNIEnv.GetStaticMethodID(appMetricaConfig, "newConfigBuilder", "(Ljava/lang/String;)Lio/appmetrica/analytics/AppMetricaConfig$Builder;");
-            if (configConstructor != IntPtr.Zero)
+            var newConfigBuilder = JNIEnv.GetStaticMethodID(appMetricaConfig, "newConfigBuilder", "(Ljava/lang/String;)Lio/appmetrica/analytics/AppMetricaConfig$Builder;");
+            if (newConfigBuilder != IntPtr.Zero)
             {
                 var javaString = new Java.Lang.String(key);
                 var keyValue = new JValue(javaString.Handle);
                 // Both calls here depend on this returned builder handle; it is passed on
                 // unchecked.
-                var activationResult = JNIEnv.CallStaticObjectMethod(appMetricaConfig, configConstructor, keyValue);
+                var configBuilder = JNIEnv.CallStaticObjectMethod(appMetricaConfig, newConfigBuilder, keyValue);
 
                 var buildConfig = JNIEnv.GetMethodID(appMetricaBuilder, "build", "()Lio/appmetrica/analytics/AppMetricaConfig;");
-                var builtInAdsConfig = JNIEnv.CallObjectMethod(activationResult, buildConfig);
+                var config = JNIEnv.CallObjectMethod(configBuilder, buildConfig);
 
                 var appMetrika = JNIEnv.FindClass("io/appmetrica/analytics/AppMetrica");
                 var appMetrikaMethod = JNIEnv.GetStaticMethodID(appMetrika, "activate", "(Landroid/content/Context;Lio/appmetrica/analytics/AppMetricaConfig;)V");
 
                 // The application context is passed rather than an activity, so activation is not
                 // tied to any one screen.
-                var appMetrikaActivation = new JValue[] { new JValue(global::Android.App.Application.Context.Handle), new JValue(builtInAdsConfig) };
+                var appMetrikaActivation = new JValue[] { new JValue(global::Android.App.Application.Context.Handle), new JValue(config) };
                 JNIEnv.CallStaticVoidMethod(appMetrika, appMetrikaMethod, appMetrikaActivation);
             }
         }

@@ -111,12 +111,12 @@ namespace Books.Pdf
             EbookData.OnUpdateDiviceData -= EbookData_OnUpdateDiviceData;
             Task.Run(async () =>
             {
-                // The i-- and i++ cancel out, so i stays 0. Each pass handles the head item and
-                // RemoveAt(0) drops it, so the loop ends when the queue is empty.
-                for (int i = 0; i < _needOpenPDFs.Count; i--, i++)
+                // Each pass handles the head item and RemoveAt(0) drops it, so the loop ends when
+                // the queue is empty.
+                while (_needOpenPDFs.Count > 0)
                 {
                     await Task.Yield();
-                    OpenPDFAsIntent(_needOpenPDFs[i].Item1, _needOpenPDFs[i].Item2, deviceData);
+                    OpenPDFAsIntent(_needOpenPDFs[0].Item1, _needOpenPDFs[0].Item2, deviceData);
                     _needOpenPDFs.RemoveAt(0);
                 }
             });
@@ -300,9 +300,9 @@ namespace Books.Pdf
                 }
 
             }
-            catch (Exception ez)
+            catch (Exception e)
             {
-                OnLocalPDFStateProblem?.Invoke("LocalPDF:" + ez);
+                OnLocalPDFStateProblem?.Invoke("LocalPDF:" + e);
                 return false;
             }
 
