@@ -188,10 +188,10 @@ namespace Books
                         if (webViewCanLoadLocalFiles) {
                             www.Source = "file://" + FileSystem.AppDataDirectory + "/offline/" + Data.indexPage + "?" + GetRandomUrlPart() + Data.urlHash;
                         } else {
-                            String url2 = "http://127.0.0.1:" + localPort + "/" + Data.indexPage + "?" + GetRandomUrlPart() + Data.urlHash;
+                            String url = "http://127.0.0.1:" + localPort + "/" + Data.indexPage + "?" + GetRandomUrlPart() + Data.urlHash;
                             www.Source = new UrlWebViewSource()
                             {
-                                Url = url2
+                                Url = url
                             };
                         }
                         reattach();
@@ -438,12 +438,12 @@ namespace Books
         WebView CreateViewer()
         {
             www.IsVisible = false;
-            WebView viever1 = new WebView();
-            viever1.Navigating += Www_Navigating;
-            viever1.HorizontalOptions = LayoutOptions.FillAndExpand;
-            viever1.VerticalOptions = LayoutOptions.FillAndExpand;
-            wwwLayout.Children.Add(viever1);
-            return viever1;
+            WebView newViewer = new WebView();
+            newViewer.Navigating += Www_Navigating;
+            newViewer.HorizontalOptions = LayoutOptions.FillAndExpand;
+            newViewer.VerticalOptions = LayoutOptions.FillAndExpand;
+            wwwLayout.Children.Add(newViewer);
+            return newViewer;
         }
         public void DeleteViewer()
         {

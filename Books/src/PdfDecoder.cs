@@ -30,7 +30,6 @@ namespace Books
             {
                 prinoria = prinoriaConfig();
                 var arr = filename.Split('!');
-                var book_id = arr[0];
                 var cp = arr[1];
                 var vs = int.Parse(arr[2]);
                 var book_title = "book title";
