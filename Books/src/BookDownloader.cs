@@ -93,9 +93,9 @@ namespace Books {
         }
 
         /// <summary>
-        /// Despite the name this only queues the book; the timer starts the actual download.
+        /// Only queues the book; the timer starts the actual download.
         /// </summary>
-        public void DownloadAsync(string bookId) {
+        public void QueueDownload(string bookId) {
             BookDownloadInfo db;
             if (DownloadList.Any(t => t.bookId == bookId)) {
                 db = DownloadList.FirstOrDefault(t => t.bookId == bookId);

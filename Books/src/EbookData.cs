@@ -316,7 +316,7 @@ namespace Books
                         // 2 means the download is already complete.
                         if (loadStage != 2 && !noDataLoaded)
                         {
-                            Downloader.DownloadAsync(item.Key);
+                            Downloader.QueueDownload(item.Key);
                         }
 
                     }
@@ -374,7 +374,7 @@ namespace Books
                         // nothing has been loaded yet. Only then is a fresh download started.
                         if (loadStage != 2 && isCoverLoaded == 0)//if loadStage=2 - DL was complete. Not need to load again!
                         {
-                            Downloader.DownloadAsync(item.Key);
+                            Downloader.QueueDownload(item.Key);
                         }
 
                         else
@@ -411,7 +411,7 @@ namespace Books
 
                                     if (needCheckReDL || (!Downloader.DownloadList.Any(t => t.bookId == item.Key) && item.Value.GetValue("loadPercentage").ToString() != "100"))
                                     {
-                                        Downloader.DownloadAsync(item.Key);
+                                        Downloader.QueueDownload(item.Key);
                                     }
                                     else
                                     if (Downloader.DownloadList.Any(t => t.bookId == item.Key))
@@ -438,7 +438,7 @@ namespace Books
                                     else
                                     if (!Downloader.DownloadList.Any(t => t.bookId == item.Key) && item.Value.GetValue("loadPercentage").ToString()!="100")
                                     {
-                                        Downloader.DownloadAsync(item.Key);
+                                        Downloader.QueueDownload(item.Key);
                                     }
                                 }
                             }
